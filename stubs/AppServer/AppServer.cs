@@ -103,16 +103,21 @@ namespace AppServer
             return "\"" + providerName.Replace("\"", "\"\"") + "\"";
         }
 
-        private static string Key(string providerName)
+        private static object[] Columns(string providerName)
         {
             lock (db)
             {
                 using (SqliteCommand command = new SqliteCommand("SELECT * FROM " + Table(providerName) + " LIMIT 0", db))
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
-                    return Table(reader.GetName(0));
+                    return Enumerable.Range(0, reader.FieldCount).Select(i => (object)reader.GetName(i)).ToArray();
                 }
             }
+        }
+
+        private static string Key(string providerName)
+        {
+            return Table((string)Columns(providerName)[0]);
         }
 
         private void Session()
@@ -146,14 +151,7 @@ namespace AppServer
         public object AS_GetParams(string ProviderName, ref object OwnerData)
         {
             this.Session();
-            lock (db)
-            {
-                using (SqliteCommand command = new SqliteCommand("SELECT * FROM " + Table(ProviderName) + " LIMIT 0", db))
-                using (SqliteDataReader reader = command.ExecuteReader())
-                {
-                    return Enumerable.Range(0, reader.FieldCount).Select(i => (object)reader.GetName(i)).ToArray();
-                }
-            }
+            return Columns(ProviderName);
         }
 
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)

@@ -98,6 +98,11 @@ namespace AppServer
             return values.Length == 1 && "".Equals(values[0]) ? new object[0] : values;
         }
 
+        private static string Placeholders(object[] values)
+        {
+            return string.Join(", ", values.Select((v, i) => "@" + (i + 1)));
+        }
+
         private static string Table(string providerName)
         {
             return "\"" + providerName.Replace("\"", "\"\"") + "\"";
@@ -174,8 +179,7 @@ namespace AppServer
         {
             this.Session();
             object[] values = Values(Data);
-            string list = string.Join(", ", values.Select((v, i) => "@" + (i + 1)));
-            return Rows("SELECT * FROM " + Table(ProviderName) + " WHERE " + Key(ProviderName) + " IN (" + list + ")", values);
+            return Rows("SELECT * FROM " + Table(ProviderName) + " WHERE " + Key(ProviderName) + " IN (" + Placeholders(values) + ")", values);
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -186,8 +190,7 @@ namespace AppServer
             {
                 try
                 {
-                    string list = string.Join(", ", row.Select((v, i) => "@" + (i + 1)));
-                    Rows("INSERT OR REPLACE INTO " + Table(ProviderName) + " VALUES (" + list + ")", row);
+                    Rows("INSERT OR REPLACE INTO " + Table(ProviderName) + " VALUES (" + Placeholders(row) + ")", row);
                 }
                 catch (SqliteException exception)
                 {

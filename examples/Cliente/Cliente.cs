@@ -12,7 +12,7 @@ namespace Cliente
             bridge.Set_Appserver(args[0], args[1]);
             object dataOut;
             string error;
-            if (bridge.ProgramLogin(new object[] { args[2], args[3] }, out dataOut, out error) != 0)
+            if (bridge.ProgramLogin(new object[] { args[2], args[3] }, out dataOut, out error) != 1)
             {
                 Console.WriteLine(error);
                 bridge.Dispose();

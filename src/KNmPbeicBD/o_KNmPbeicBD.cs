@@ -489,29 +489,34 @@ namespace KNmPbeicBD
             // ProgramLogin was never called, that input is null and the login is sent with a null
             // array.
             int num = this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror);
-            if (num == 1)
+            if (num != 1)
             {
-                // A login result of 1 counts as failure here and raises its error text as a
-                // COMException. Any other value is accepted and the caller goes on to retry its
-                // own request.
+                // Only a login result of 1 counts as success. Any other value, the 0 of a refused
+                // login or of one that failed on communication included, raises its error text as
+                // a COMException, so the caller retries its own request only once logged in.
                 throw new COMException(this.g_Txterror);
             }
         }
 
         /// <summary>
         /// Both values are kept so that InicializaServer can rebuild the channel later. Each call
-        /// builds a new channel without closing the one it replaces.
+        /// aborts the channel it replaces before it builds a new one.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             this.g_valueA = valueA;
             this.g_valueB = valueB;
+            if (this.CMB != null)
+            {
+                ((ServiceModel.IClientChannel)this.CMB).Abort();
+            }
             this.CMB = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(valueA, valueB).Channel;
         }
 
         /// <summary>
         /// A faulted channel cannot be closed cleanly, so it is aborted. Any other channel is
-        /// closed normally, and Close can still throw if the server does not answer.
+        /// closed normally; if Close throws because the server does not answer, the channel is
+        /// aborted before the exception goes on.
         /// </summary>
         public void Dispose()
         {
@@ -523,7 +528,15 @@ namespace KNmPbeicBD
                     channel.Abort();
                     return;
                 }
-                channel.Close();
+                try
+                {
+                    channel.Close();
+                }
+                catch (Exception)
+                {
+                    channel.Abort();
+                    throw;
+                }
             }
         }
 

@@ -140,11 +140,11 @@ namespace AppServer
                 this.user = g_user;
                 pDataOUT = new object[] { this.user };
                 pStError = "";
-                return 0;
+                return 1;
             }
             pDataOUT = null;
             pStError = "Usuario o contraseña incorrectos";
-            return 1;
+            return 0;
         }
 
         public object AS_GetProviderNames()

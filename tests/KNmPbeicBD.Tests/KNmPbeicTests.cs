@@ -27,10 +27,10 @@ namespace KNmPbeicBD.Tests
             this.host.Close();
         }
 
-        private void Restart()
+        private void Restart(string password = "clave")
         {
             this.host.Close();
-            this.host = AppServerStandIn.Open(this.valueA, "KNmPbeicWCF", "ana", "clave");
+            this.host = AppServerStandIn.Open(this.valueA, "KNmPbeicWCF", "ana", password);
         }
 
         private KNmPbeic Login()
@@ -39,7 +39,7 @@ namespace KNmPbeicBD.Tests
             bridge.Set_Appserver(this.valueA, "KNmPbeicWCF");
             object dataOut;
             string error;
-            Assert.Equal(0, bridge.ProgramLogin(new object[] { "ana", "clave" }, out dataOut, out error));
+            Assert.Equal(1, bridge.ProgramLogin(new object[] { "ana", "clave" }, out dataOut, out error));
             return bridge;
         }
 
@@ -74,10 +74,10 @@ namespace KNmPbeicBD.Tests
             bridge.Set_Appserver(this.valueA, "KNmPbeicWCF");
             object dataOut;
             string error;
-            Assert.Equal(0, bridge.ProgramLogin(new object[] { "ana", "clave" }, out dataOut, out error));
+            Assert.Equal(1, bridge.ProgramLogin(new object[] { "ana", "clave" }, out dataOut, out error));
             Assert.Equal(new object[] { "ana" }, dataOut);
             Assert.Equal("", error);
-            Assert.Equal(1, bridge.ProgramLogin(new object[] { "ana", "mala" }, out dataOut, out error));
+            Assert.Equal(0, bridge.ProgramLogin(new object[] { "ana", "mala" }, out dataOut, out error));
             Assert.Null(dataOut);
             Assert.Equal("Usuario o contraseña incorrectos", error);
         }
@@ -204,6 +204,10 @@ namespace KNmPbeicBD.Tests
             this.Sql(bridge, "CREATE TABLE RECONECTAR (N INTEGER)");
             this.Restart();
             Assert.Empty(this.GetRecords(bridge, "RECONECTAR", "", DBNull.Value));
+
+            this.Restart("otra");
+            COMException refused = Assert.Throws<COMException>(() => this.GetRecords(bridge, "RECONECTAR", "", DBNull.Value));
+            Assert.Equal("Usuario o contraseña incorrectos", refused.Message);
 
             this.Restart();
             object dataOut;

@@ -8,12 +8,12 @@ namespace KNmPbeicBD
 
     /// <summary>
     /// This class is exposed to COM with a dual class interface under the ProgId shown.
-    /// Set_Appserver must be called before any other member, because CMB is null until then.
+    /// Set_Appserver must be called before any other member, because appServer is null until then.
     /// </summary>
     [ClassInterface(ClassInterfaceType.AutoDual), ProgId("KNmPbeicBD.KNmPbeic"), Guid("928AB165-9BE6-4FC2-9D25-22BDFD3136F4"), ComVisible(true)]
     public class KNmPbeic : IKNmPbeic, IAppServer, IDisposable
     {
-        private IAppServerWcf CMB;
+        private IAppServerWcf appServer;
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
@@ -30,7 +30,7 @@ namespace KNmPbeicBD
             object retVal;
             try
             {
-                retVal = this.CMB.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                retVal = this.appServer.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result becomes DBNull so that COM clients receive an empty variant rather
                 // than a null reference.
                 if (retVal == null)
@@ -50,7 +50,7 @@ namespace KNmPbeicBD
                 // failure is not caught by this try, so it reaches the COM client as a raw .NET
                 // exception rather than a COMException.
                 this.InicializaServer();
-                retVal = this.CMB.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                retVal = this.appServer.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (retVal == null)
                 {
                     return DBNull.Value;
@@ -63,7 +63,7 @@ namespace KNmPbeicBD
                 // Methods that do not retry on timeout instead turn it into the inactivity
                 // message.
                 this.InicializaServer();
-                retVal = this.CMB.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                retVal = this.appServer.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (retVal == null)
                 {
                     return DBNull.Value;
@@ -105,7 +105,7 @@ namespace KNmPbeicBD
             }
             try
             {
-                retVal = this.CMB.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
                 // Params is cleared on return, so the caller never sees the array the service
                 // hands back through ref objArray.
                 Params = "";
@@ -118,14 +118,14 @@ namespace KNmPbeicBD
             catch (ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                retVal = this.CMB.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
                 Params = "";
                 return retVal;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                retVal = this.CMB.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
                 Params = "";
                 return retVal;
             }
@@ -152,7 +152,7 @@ namespace KNmPbeicBD
             }
             try
             {
-                return this.CMB.AS_DataRequest(ProviderName, objArray);
+                return this.appServer.AS_DataRequest(ProviderName, objArray);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -161,7 +161,7 @@ namespace KNmPbeicBD
             catch (ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                return this.CMB.AS_DataRequest(ProviderName, objArray);
+                return this.appServer.AS_DataRequest(ProviderName, objArray);
             }
             catch (TimeoutException exception2)
             {
@@ -179,7 +179,7 @@ namespace KNmPbeicBD
         {
             try
             {
-                return this.CMB.AS_GetProviderNames();
+                return this.appServer.AS_GetProviderNames();
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -188,7 +188,7 @@ namespace KNmPbeicBD
             catch (ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                return this.CMB.AS_GetProviderNames();
+                return this.appServer.AS_GetProviderNames();
             }
             catch (TimeoutException exception2)
             {
@@ -206,7 +206,7 @@ namespace KNmPbeicBD
         {
             try
             {
-                return this.CMB.AS_GetParams(ProviderName, ref OwnerData);
+                return this.appServer.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -215,7 +215,7 @@ namespace KNmPbeicBD
             catch (ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                return this.CMB.AS_GetParams(ProviderName, ref OwnerData);
+                return this.appServer.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException exception2)
             {
@@ -233,7 +233,7 @@ namespace KNmPbeicBD
         {
             try
             {
-                return this.CMB.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return this.appServer.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -242,7 +242,7 @@ namespace KNmPbeicBD
             catch (ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                return this.CMB.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return this.appServer.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException exception2)
             {
@@ -260,7 +260,7 @@ namespace KNmPbeicBD
         {
             try
             {
-                this.CMB.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+                this.appServer.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -291,7 +291,7 @@ namespace KNmPbeicBD
                 this.g_data_in = p_data_in;
                 object[] pDataIN = (object[])p_data_in;
                 object[] pDataOUT = null;
-                int retVal = this.CMB.ProgramLogin(pDataIN, out pDataOUT, out p_txtError);
+                int retVal = this.appServer.ProgramLogin(pDataIN, out pDataOUT, out p_txtError);
                 p_data_out = pDataOUT;
                 return retVal;
             }
@@ -335,7 +335,7 @@ namespace KNmPbeicBD
             {
                 object[] objArray2;
                 int num3;
-                num3 = this.CMB.Generic(objArray, out objArray2);
+                num3 = this.appServer.Generic(objArray, out objArray2);
                 pDataOUT = objArray2;
                 return num3;
             }
@@ -364,7 +364,7 @@ namespace KNmPbeicBD
         {
             try
             {
-                return this.CMB.BuscarFechaServidor();
+                return this.appServer.BuscarFechaServidor();
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -393,7 +393,7 @@ namespace KNmPbeicBD
         {
             try
             {
-                this.CMB.ActualizarSalidas(pStCodProg);
+                this.appServer.ActualizarSalidas(pStCodProg);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -424,7 +424,7 @@ namespace KNmPbeicBD
                 // COMException that carries the type name.
                 object[] arrPrograma = (object[])pArrPrograma;
                 object[] dataOut = null;
-                this.CMB.BuscarPathProgramaArreglo(arrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                this.appServer.BuscarPathProgramaArreglo(arrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
                 pDataOUT = dataOut;
             }
             catch (ServiceModel.FaultException exception)
@@ -453,7 +453,7 @@ namespace KNmPbeicBD
             try
             {
                 object[] xptArgs = (object[])pDataIN;
-                int retVal = this.CMB.GenerarRMT(xptArgs);
+                int retVal = this.appServer.GenerarRMT(xptArgs);
                 return retVal;
             }
             catch (ServiceModel.FaultException exception)
@@ -506,11 +506,11 @@ namespace KNmPbeicBD
         {
             this.g_valueA = valueA;
             this.g_valueB = valueB;
-            if (this.CMB != null)
+            if (this.appServer != null)
             {
-                ((ServiceModel.IClientChannel)this.CMB).Abort();
+                ((ServiceModel.IClientChannel)this.appServer).Abort();
             }
-            this.CMB = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(valueA, valueB).Channel;
+            this.appServer = new KactusDiscovery.ServiceWrapper<IAppServerWcf>(valueA, valueB).Channel;
         }
 
         /// <summary>
@@ -520,9 +520,9 @@ namespace KNmPbeicBD
         /// </summary>
         public void Dispose()
         {
-            if (this.CMB != null)
+            if (this.appServer != null)
             {
-                ServiceModel.IClientChannel channel = (ServiceModel.IClientChannel)this.CMB;
+                ServiceModel.IClientChannel channel = (ServiceModel.IClientChannel)this.appServer;
                 if (channel.State == ServiceModel.CommunicationState.Faulted)
                 {
                     channel.Abort();
@@ -545,7 +545,7 @@ namespace KNmPbeicBD
             try
             {
                 object[] xptArgs = (object[])pDataIN;
-                this.CMB.AsignaEmpresa(xptArgs);
+                this.appServer.AsignaEmpresa(xptArgs);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -581,7 +581,7 @@ namespace KNmPbeicBD
                 // A value that is not an array throws InvalidCastException, which the last catch
                 // turns into a COMException.
                 objArray = (object[])pDataIN;
-                num = this.CMB.EjecutarSQL(objArray, out objArray3, out pStError);
+                num = this.appServer.EjecutarSQL(objArray, out objArray3, out pStError);
                 pDataOUT = objArray3;
                 return num;
             }
@@ -593,7 +593,7 @@ namespace KNmPbeicBD
             {
                 this.InicializaServer();
                 objArray = (object[])pDataIN;
-                num3 = this.CMB.EjecutarSQL(objArray, out objArray3, out pStError);
+                num3 = this.appServer.EjecutarSQL(objArray, out objArray3, out pStError);
                 pDataOUT = objArray3;
                 return num3;
             }
@@ -603,7 +603,7 @@ namespace KNmPbeicBD
                 objArray5 = (object[])pDataIN;
                 // This branch reuses objArray to receive the output. That is harmless because the
                 // input was already copied into objArray5.
-                num4 = this.CMB.EjecutarSQL(objArray5, out objArray, out pStError);
+                num4 = this.appServer.EjecutarSQL(objArray5, out objArray, out pStError);
                 pDataOUT = objArray;
                 return num4;
             }

@@ -70,10 +70,9 @@ namespace KNmPbeicBD
                 }
                 return retVal;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                string msg = exception2.GetType().FullName + exception2.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -129,10 +128,9 @@ namespace KNmPbeicBD
                 Params = "";
                 return retVal;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                string msg = exception2.GetType().FullName + exception2.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -163,15 +161,13 @@ namespace KNmPbeicBD
                 this.InicializaServer();
                 return this.appServer.AS_DataRequest(ProviderName, objArray);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                string msg = exception2.GetType().FullName + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                string str = exception3.GetType().FullName + exception3.Message;
-                throw new COMException(str);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -190,15 +186,13 @@ namespace KNmPbeicBD
                 this.InicializaServer();
                 return this.appServer.AS_GetProviderNames();
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                string msg = exception2.GetType().FullName + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                string str = exception3.GetType().FullName + exception3.Message;
-                throw new COMException(str);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -217,15 +211,13 @@ namespace KNmPbeicBD
                 this.InicializaServer();
                 return this.appServer.AS_GetParams(ProviderName, ref OwnerData);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                string msg = exception2.GetType().FullName + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                string str = exception3.GetType().FullName + exception3.Message;
-                throw new COMException(str);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -244,15 +236,13 @@ namespace KNmPbeicBD
                 this.InicializaServer();
                 return this.appServer.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
-                string msg = exception2.GetType().FullName + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                string str = exception3.GetType().FullName + exception3.Message;
-                throw new COMException(str);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -266,19 +256,17 @@ namespace KNmPbeicBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (ServiceModel.CommunicationException exception2)
+            catch (ServiceModel.CommunicationException exception)
             {
-                throw new COMException(exception2.Message);
+                throw new COMException(exception.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                string msg = exception3.GetType().FullName + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string str = exception4.GetType().FullName + exception4.Message;
-                throw new COMException(str);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -299,22 +287,21 @@ namespace KNmPbeicBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (ServiceModel.CommunicationException exception2)
+            catch (ServiceModel.CommunicationException exception)
             {
-                p_data_out = (int)0;
-                p_txtError = exception2.Message;
+                p_data_out = 0;
+                p_txtError = exception.Message;
                 return 0;
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                p_data_out = (int)0;
-                p_txtError = exception3.Message;
+                p_data_out = 0;
+                p_txtError = exception.Message;
                 return 0;
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string message = exception4.Message;
-                throw new COMException(message);
+                throw new COMException(exception.Message);
             }
         }
 
@@ -343,20 +330,17 @@ namespace KNmPbeicBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (ServiceModel.CommunicationException exception2)
+            catch (ServiceModel.CommunicationException exception)
             {
-                string msg = exception2.GetType().FullName + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                string str2 = exception3.GetType().FullName + this.Message;
-                throw new COMException(str2);
+                throw new COMException(exception.GetType().FullName + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string str3 = exception4.GetType().FullName + exception4.Message;
-                throw new COMException(str3);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -370,22 +354,19 @@ namespace KNmPbeicBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (ServiceModel.CommunicationException exception2)
+            catch (ServiceModel.CommunicationException exception)
             {
                 // The type name and the message are separated by two spaces in this method and in
                 // the ones below it. The earlier methods join them with no separator.
-                string msg = exception2.GetType().FullName + "  " + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                string message = exception3.GetType().FullName + "  " + this.Message;
-                throw new COMException(message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string str2 = exception4.GetType().FullName + "  " + exception4.Message;
-                throw new COMException(str2);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -399,20 +380,17 @@ namespace KNmPbeicBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (ServiceModel.CommunicationException exception2)
+            catch (ServiceModel.CommunicationException exception)
             {
-                string msg = exception2.GetType().FullName + "  " + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                string message = exception3.GetType().FullName + "  " + this.Message;
-                throw new COMException(message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string str2 = exception4.GetType().FullName + "  " + exception4.Message;
-                throw new COMException(str2);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -431,20 +409,17 @@ namespace KNmPbeicBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (ServiceModel.CommunicationException exception2)
+            catch (ServiceModel.CommunicationException exception)
             {
-                string msg = exception2.GetType().FullName + "  " + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                string message = exception3.GetType().FullName + "  " + this.Message;
-                throw new COMException(message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string str2 = exception4.GetType().FullName + "  " + exception4.Message;
-                throw new COMException(str2);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -460,20 +435,17 @@ namespace KNmPbeicBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (ServiceModel.CommunicationException exception2)
+            catch (ServiceModel.CommunicationException exception)
             {
-                string msg = exception2.GetType().FullName + "  " + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                string message = exception3.GetType().FullName + "  " + this.Message;
-                throw new COMException(message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string str2 = exception4.GetType().FullName + "  " + exception4.Message;
-                throw new COMException(str2);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -551,20 +523,17 @@ namespace KNmPbeicBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (ServiceModel.CommunicationException exception2)
+            catch (ServiceModel.CommunicationException exception)
             {
-                string msg = exception2.GetType().FullName + "  " + this.Message;
-                throw new COMException(msg);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                string message = exception3.GetType().FullName + "  " + this.Message;
-                throw new COMException(message);
+                throw new COMException(exception.GetType().FullName + "  " + this.Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string str2 = exception4.GetType().FullName + "  " + exception4.Message;
-                throw new COMException(str2);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -607,10 +576,9 @@ namespace KNmPbeicBD
                 pDataOUT = objArray;
                 return num4;
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                string str = exception4.GetType().FullName + "  " + exception4.Message;
-                throw new COMException(str);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
     }

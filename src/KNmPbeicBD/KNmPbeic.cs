@@ -79,7 +79,7 @@ namespace KNmPbeicBD
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData)
         {
             object retVal;
-            object[] objArray;
+            object[] arrParams;
             // A null command text is sent as an empty string.
             if (CommandText == null)
             {
@@ -96,17 +96,17 @@ namespace KNmPbeicBD
             // single element of a new array.
             if ((Params is object[]) && !(Params is DBNull))
             {
-                objArray = (object[])Params;
+                arrParams = (object[])Params;
             }
             else
             {
-                objArray = new object[] { Params };
+                arrParams = new object[] { Params };
             }
             try
             {
-                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
                 // Params is cleared on return, so the caller never sees the array the service
-                // hands back through ref objArray.
+                // hands back through ref arrParams.
                 Params = "";
                 return retVal;
             }
@@ -117,14 +117,14 @@ namespace KNmPbeicBD
             catch (ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
                 Params = "";
                 return retVal;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                retVal = this.appServer.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
                 Params = "";
                 return retVal;
             }
@@ -136,21 +136,21 @@ namespace KNmPbeicBD
 
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] objArray;
+            object[] arrData;
             // Any value other than DBNull has to be an object[]. Anything else throws
             // InvalidCastException here, outside the try, so the caller gets the raw exception
             // instead of a COMException.
             if (!(Data is DBNull))
             {
-                objArray = (object[])Data;
+                arrData = (object[])Data;
             }
             else
             {
-                objArray = new object[] { "" };
+                arrData = new object[] { "" };
             }
             try
             {
-                return this.appServer.AS_DataRequest(ProviderName, objArray);
+                return this.appServer.AS_DataRequest(ProviderName, arrData);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -159,7 +159,7 @@ namespace KNmPbeicBD
             catch (ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                return this.appServer.AS_DataRequest(ProviderName, objArray);
+                return this.appServer.AS_DataRequest(ProviderName, arrData);
             }
             catch (TimeoutException exception)
             {
@@ -307,24 +307,23 @@ namespace KNmPbeicBD
 
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] objArray;
+            object[] dataIn;
             // DBNull input is sent as a one-element array holding an empty string. Any other value
             // must be an object[], or the cast throws outside the try.
             if (pDataIN is DBNull)
             {
-                objArray = new object[] { "" };
+                dataIn = new object[] { "" };
             }
             else
             {
-                objArray = (object[])pDataIN;
+                dataIn = (object[])pDataIN;
             }
             try
             {
-                object[] objArray2;
-                int num3;
-                num3 = this.appServer.Generic(objArray, out objArray2);
-                pDataOUT = objArray2;
-                return num3;
+                object[] dataOut;
+                int retVal = this.appServer.Generic(dataIn, out dataOut);
+                pDataOUT = dataOut;
+                return retVal;
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -427,9 +426,8 @@ namespace KNmPbeicBD
         {
             try
             {
-                object[] xptArgs = (object[])pDataIN;
-                int retVal = this.appServer.GenerarRMT(xptArgs);
-                return retVal;
+                object[] dataIn = (object[])pDataIN;
+                return this.appServer.GenerarRMT(dataIn);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -460,8 +458,8 @@ namespace KNmPbeicBD
             // The re-login replays the last input ProgramLogin stored in g_data_in. If
             // ProgramLogin was never called, that input is null and the login is sent with a null
             // array.
-            int num = this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror);
-            if (num != 1)
+            int loginResult = this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror);
+            if (loginResult != 1)
             {
                 // Only a login result of 1 counts as success. Any other value, the 0 of a refused
                 // login or of one that failed on communication included, raises its error text as
@@ -516,8 +514,8 @@ namespace KNmPbeicBD
         {
             try
             {
-                object[] xptArgs = (object[])pDataIN;
-                this.appServer.AsignaEmpresa(xptArgs);
+                object[] dataIn = (object[])pDataIN;
+                this.appServer.AsignaEmpresa(dataIn);
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -539,20 +537,17 @@ namespace KNmPbeicBD
 
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
-            object[] objArray;
-            int num;
-            object[] objArray3;
-            int num3;
-            object[] objArray5;
-            int num4;
+            object[] dataIn;
+            object[] dataOut;
+            int retVal;
             try
             {
                 // A value that is not an array throws InvalidCastException, which the last catch
                 // turns into a COMException.
-                objArray = (object[])pDataIN;
-                num = this.appServer.EjecutarSQL(objArray, out objArray3, out pStError);
-                pDataOUT = objArray3;
-                return num;
+                dataIn = (object[])pDataIN;
+                retVal = this.appServer.EjecutarSQL(dataIn, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return retVal;
             }
             catch (ServiceModel.FaultException exception)
             {
@@ -561,20 +556,18 @@ namespace KNmPbeicBD
             catch (ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
-                objArray = (object[])pDataIN;
-                num3 = this.appServer.EjecutarSQL(objArray, out objArray3, out pStError);
-                pDataOUT = objArray3;
-                return num3;
+                dataIn = (object[])pDataIN;
+                retVal = this.appServer.EjecutarSQL(dataIn, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return retVal;
             }
             catch (TimeoutException)
             {
                 this.InicializaServer();
-                objArray5 = (object[])pDataIN;
-                // This branch reuses objArray to receive the output. That is harmless because the
-                // input was already copied into objArray5.
-                num4 = this.appServer.EjecutarSQL(objArray5, out objArray, out pStError);
-                pDataOUT = objArray;
-                return num4;
+                dataIn = (object[])pDataIN;
+                retVal = this.appServer.EjecutarSQL(dataIn, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return retVal;
             }
             catch (Exception exception)
             {
